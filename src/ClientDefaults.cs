@@ -134,7 +134,7 @@ internal static class ClientDefaults
             // Refresh is needed because MainWindowHandle is cached and would stay zero.
             process.Refresh();
             var handle = process.MainWindowHandle;
-            if (handle != 0)
+            if (handle != IntPtr.Zero)
             {
                 var style = GetWindowLongPtr(handle, -16).ToInt64();
                 SetWindowLongPtr(handle, -16, new IntPtr((style & ~0x00CF0000L) | 0x80000000L)); // WS_POPUP

@@ -13,10 +13,9 @@ public sealed class LauncherSelfUpdater
 
     public LauncherSelfUpdater()
     {
-        var handler = new SocketsHttpHandler
+        var handler = new HttpClientHandler
         {
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(5)
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
         };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
     }
@@ -34,7 +33,7 @@ public sealed class LauncherSelfUpdater
         using var response = await _http.SendAsync(request, ct);
         response.EnsureSuccessStatusCode();
 
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         return await JsonSerializer.DeserializeAsync<LauncherUpdateManifest>(stream, new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
@@ -64,8 +63,8 @@ public sealed class LauncherSelfUpdater
             response.EnsureSuccessStatusCode();
             // Without a Content-Length no progress is reported.
             var total = response.Content.Headers.ContentLength ?? 0;
-            await using (var input = await response.Content.ReadAsStreamAsync(ct))
-            await using (var output = new FileStream(payload, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true))
+            using (var input = await response.Content.ReadAsStreamAsync(ct))
+            using (var output = new FileStream(payload, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true))
             {
                 var buffer = new byte[128 * 1024];
                 long downloaded = 0;
@@ -97,9 +96,9 @@ public sealed class LauncherSelfUpdater
 
     private static async Task<string> ComputeSha256Async(string path, CancellationToken ct)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, useAsync: true);
         using var sha = SHA256.Create();
-        var hash = await sha.ComputeHashAsync(stream, ct);
+        var hash = await Task.Run(() => sha.ComputeHash(stream), ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
