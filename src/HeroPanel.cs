@@ -17,6 +17,11 @@ public sealed class HeroPanel : Panel {
         Invalidate();
     }
 
+    protected override void Dispose(bool disposing) {
+        if (disposing) _remoteBackground?.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnPaint(PaintEventArgs e) {
         base.OnPaint(e);
         if (_remoteBackground is not null) {
