@@ -70,7 +70,7 @@ public sealed class EventCalendarCard:Control{
  /// Maps each type to its Arabic label, English label and icon key. Types not listed show their raw
  /// type string and no icon.
  /// </summary>
- static readonly Dictionary<string,(string a,string e,string icon)> Names=new(){
+ static readonly Dictionary<string,(string arabic,string english,string icon)> Names=new(){
   ["BONUS_EVENT"]=("حدث المكافآت","Bonus Event","bonus_event"),
   ["DOUBLE_BOSS_LOOT_EVENT"]=("غنائم الزعماء +100%","Double Boss Loot","double_boss_loot_event"),
   ["DOUBLE_METIN_LOOT_EVENT"]=("غنائم الماتين +100%","Double Metin Loot","double_metin_loot_event"),
@@ -91,7 +91,7 @@ public sealed class EventCalendarCard:Control{
   ["FISHING_EVENT"]=("أحجية السمك","Fish Puzzle","fishing_event"),
   ["CATCH_KING_EVENT"]=("صيد الأسياد","Catch King","catch_king_event"),
   ["GREEN_LUCKY_BOX_EVENT"]=("صندوق الحظ الأخضر","Green Lucky Box","green_lucky_box_event")};
- string EventName(CalendarEvent item)=>Names.TryGetValue(item.Type,out var names)?(Arabic()?names.a:names.e):item.Type;
+ string EventName(CalendarEvent item)=>Names.TryGetValue(item.Type,out var names)?(Arabic()?names.arabic:names.english):item.Type;
  void TextAt(Graphics g,string text,RectangleF rect,float size,Color? color=null,bool bold=false){using var f=new Font("Segoe UI",size,bold?FontStyle.Bold:FontStyle.Regular,GraphicsUnit.Pixel);using var b=new SolidBrush(color??Color.White);using var s=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};g.DrawString(text,f,b,rect,s);}
  /// <summary>
  /// Layout is drawn in fixed 288×371 units scaled to the control. OnMouseClick inverts the same
@@ -103,7 +103,7 @@ public sealed class EventCalendarCard:Control{
   var days=Arabic()?new[]{"أحد","اثن","ثلا","أرب","خمي","جمع","سبت"}:new[]{"Sun","Mon","Tue","Wed","Thu","Fri","Sat"};
   // Labels come from each date's weekday, so the strip starts on FirstDay's weekday, not always
   // Sunday.
-  for(int i=0;i<7;i++){if(i==_day){using var hover=new SolidBrush(Color.FromArgb(12,104,181));g.FillRectangle(hover,6+i*40,48,36,28);}TextAt(g,days[(int)FirstDay.AddDays(i).DayOfWeek],new RectangleF(6+i*40,48,36,28),13);}
+  for(int i=0;i<7;i++){if(i==_day){using var selected=new SolidBrush(Color.FromArgb(12,104,181));g.FillRectangle(selected,6+i*40,48,36,28);}TextAt(g,days[(int)FirstDay.AddDays(i).DayOfWeek],new RectangleF(6+i*40,48,36,28),13);}
   // The modulo keeps a stale index inside a list that has shrunk.
   var visible=Items;var item=visible.Count>0?visible[_index%visible.Count]:null;
   if(item!=null){if(Names.TryGetValue(item.Type,out var names)&&_icons.TryGetValue(names.icon,out var icon)){g.InterpolationMode=InterpolationMode.HighQualityBicubic;g.DrawImage(icon,80,95,128,128);}
