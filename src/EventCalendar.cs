@@ -27,9 +27,8 @@ public sealed class EventCalendarCard:Control{
   foreach(var file in Directory.EnumerateFiles(Path.Combine(AssetBundle.Root,"Events"),"*.png"))
     _icons[Path.GetFileNameWithoutExtension(file)]=Image.FromFile(file);
   _timer.Tick+=async(_,_)=>{
-   var visible=Items;
    // Moving past the day's last event goes to the next day, wrapping from day 6 to day 0.
-   if(_index+1<visible.Count)_index++;else{_day=(_day+1)%7;_index=0;}
+   if(_index+1<Items.Count)_index++;else{_day=(_day+1)%7;_index=0;}
    Invalidate();
    // Eight ticks of 8 s each mean a reload roughly every 64 s. RefreshAsync catches its own
    // failures, so this async handler has nothing to rethrow.
@@ -59,7 +58,7 @@ public sealed class EventCalendarCard:Control{
  /// A missing or non-positive week_start falls back to today's midnight at UTC+3.
  /// </summary>
  DateTimeOffset FirstDay{get{if(_data==null||_data.WeekStart<=0){var now=DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(3));return new DateTimeOffset(now.Date,TimeSpan.FromHours(3));}return Riyadh(_data.WeekStart);}}
- List<CalendarEvent> Items=>(_data?.Events??[]).Where(e=>OnDay(e,FirstDay.AddDays(_day))).OrderBy(e=>e.StartsAt).ToList()??[];
+ List<CalendarEvent> Items=>(_data?.Events??[]).Where(e=>OnDay(e,FirstDay.AddDays(_day))).OrderBy(e=>e.StartsAt).ToList();
  /// <summary>
  /// Half-open overlap test in Unix seconds. An event from 23:00 to 01:00 appears on both days, one
  /// ending exactly at midnight does not reach the next day, and one with no end appears on every
