@@ -97,7 +97,7 @@ public sealed class EventCalendarCard:Control{
  /// scale.
  /// </summary>
  protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);var g=e.Graphics;g.ScaleTransform(Width/288f,Height/371f);g.SmoothingMode=SmoothingMode.HighQuality;var bg=new Rectangle(0,0,288,371);
-  using var brush=new LinearGradientBrush(bg,Color.FromArgb(5,29,51),Color.FromArgb(2,15,28),90);g.FillRectangle(brush,0,0,288,371);using var border=new Pen(Color.FromArgb(38,129,175),1);g.DrawRectangle(border,1,1,286,369);
+  using var brush=new LinearGradientBrush(bg,Color.FromArgb(5,29,51),Color.FromArgb(2,15,28),90);g.FillRectangle(brush,bg);using var border=new Pen(Color.FromArgb(38,129,175),1);g.DrawRectangle(border,1,1,286,369);
   TextAt(g,Arabic()?(Preview?"أحداث الأسبوع • معاينة":"الأحداث الأسبوعية"):(Preview?"Weekly Events • Preview":"Weekly Events"),new RectangleF(10,8,268,32),22,Color.FromArgb(226,241,255),true);
   var days=Arabic()?new[]{"أحد","اثن","ثلا","أرب","خمي","جمع","سبت"}:new[]{"Sun","Mon","Tue","Wed","Thu","Fri","Sat"};
   // Labels come from each date's weekday, so the strip starts on FirstDay's weekday, not always
