@@ -71,10 +71,11 @@ internal sealed class LauncherForm : Form
             // below and the game is not started.
             if (!ClientDefaults.Apply(bounds))
                 LauncherLog.Warn($"Client defaults were not confirmed for {bounds.Width}x{bounds.Height}.");
-            var exe = Path.Combine(ClientPaths.Root, _config.GameExe);
+            var root = ClientPaths.Root;
+            var exe = Path.Combine(root, _config.GameExe);
             if (!File.Exists(exe))
                 throw new FileNotFoundException("ملف اللعبة غير موجود: " + exe);
-            var process = Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = ClientPaths.Root, UseShellExecute = false });
+            var process = Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = root, UseShellExecute = false });
             LauncherLog.Info("Game started: " + exe);
             if (process != null) await ClientDefaults.FitWindowAsync(process, bounds);
         }
